@@ -65,7 +65,7 @@ public sealed record BuildManifest(int FormatVersion, int ProtocolVersion, strin
             if (seg.EndsWith('.') || seg.EndsWith(' '))   // Windows quirk
                 return false;
         }
-        return !path.StartsWith(".update/", StringComparison.OrdinalIgnoreCase);
+        return !path.StartsWith(Updater.StagingFolder + "/", StringComparison.OrdinalIgnoreCase);
     }
 }
 
